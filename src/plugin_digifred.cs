@@ -86,6 +86,7 @@ namespace plugins
                         
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             // The client certificate is attached only for https URLs.
             if ((url.StartsWith("https")))
@@ -188,6 +189,7 @@ namespace plugins
 
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if ((url.StartsWith("https")))
             {
                 servico.ClientCertificates.Add(certificado);
@@ -240,6 +242,7 @@ namespace plugins
 
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if ((url.StartsWith("https")))
             {
                 servico.ClientCertificates.Add(certificado);
@@ -265,7 +268,7 @@ namespace plugins
             streamRsp.Read(arrByte, 0, (int)streamRsp.Length);
             resposta = System.Text.Encoding.UTF8.GetString(arrByte);
 
-            nfsecomum.Log.WriteLine("RESPOSTA convertida\r\n" + retorno);
+            nfsecomum.Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
         }
 
         public void BeltaroConsultarNfse(nfsetipos.BeltaroConsultarNfseEnvio envio, String url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
@@ -289,6 +292,7 @@ namespace plugins
 
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if ((url.StartsWith("https")))
             {
                 servico.ClientCertificates.Add(certificado);
@@ -314,7 +318,7 @@ namespace plugins
             streamRsp.Read(arrByte, 0, (int)streamRsp.Length);
             resposta = System.Text.Encoding.UTF8.GetString(arrByte);
 
-            nfsecomum.Log.WriteLine("RESPOSTA convertida\r\n" + retorno);
+            nfsecomum.Log.WriteLine("RESPOSTA convertida\r\n" + resposta);
         }
 
         public void BeltaroCancelarNfse(nfsetipos.BeltaroCancelarNfseEnvio envio, String url, System.Security.Cryptography.X509Certificates.X509Certificate2 certificado, ref string resposta)
@@ -351,6 +355,7 @@ namespace plugins
 
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             if ((url.StartsWith("https")))
             {
                 servico.ClientCertificates.Add(certificado);
@@ -773,8 +778,7 @@ namespace plugins
             }
             if (orig.Item.GetType() == typeof(nfse_digifred.tcCancelamentoNfse[]))
             {
-                // Reads the element at index 1, so the array must hold at least two entries.
-                nfse_digifred.tcConfirmacaoCancelamento origConfCancelamento = ((nfse_digifred.tcCancelamentoNfse[])orig.Item)[1].Confirmacao;
+                nfse_digifred.tcConfirmacaoCancelamento origConfCancelamento = ((nfse_digifred.tcCancelamentoNfse[])orig.Item)[0].Confirmacao;
                 nfsetipos.RetCancelamento destCancelamentoNfse = new nfsetipos.RetCancelamento();
 
                 destCancelamentoNfse.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
