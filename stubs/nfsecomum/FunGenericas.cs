@@ -19,7 +19,8 @@ namespace Funcoes
             foreach (XmlElement compNfse in doc.GetElementsByTagName("CompNfse", "*"))
             {
                 XmlElement prestador = (XmlElement)compNfse.GetElementsByTagName("Prestador", "*")[0];
-                if (prestador != null && prestador.GetElementsByTagName("Cnpj", "*").Count > 0 && prestador.GetElementsByTagName("Cnpj", "*")[0].InnerText == cnpj)
+                XmlNode cnpjPrestador = prestador == null ? null : prestador.GetElementsByTagName("Cnpj", "*")[0];
+                if (cnpjPrestador != null && cnpjPrestador.InnerText == cnpj)
                     lista += compNfse.OuterXml;
             }
             return lista;

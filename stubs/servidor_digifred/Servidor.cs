@@ -157,7 +157,8 @@ namespace servidor_digifred
             {
                 XElement inf = rps.Element(NFSE + "InfDeclaracaoPrestacaoServico");
                 XElement identificacao = inf.Element(NFSE + "Rps").Element(NFSE + "IdentificacaoRps");
-                if (notas.Any(n => n.Cnpj == Documento(inf.Element(NFSE + "Prestador")) && n.Rps == ChaveRps(identificacao)))
+                string cnpj = Documento(inf.Element(NFSE + "Prestador")), chave = ChaveRps(identificacao);
+                if (notas.Any(n => n.Cnpj == cnpj && n.Rps == chave))
                     erros.Add(new XElement(NFSE + "MensagemRetorno", identificacao,
                         new XElement(NFSE + "Codigo", "E4"),
                         new XElement(NFSE + "Mensagem", "RPS " + (string)identificacao.Element(NFSE + "Numero") + " já convertido em NFS-e.")));
