@@ -653,17 +653,18 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
 
-                nfsetipos.tcCompNfse[] lista = new nfsetipos.tcCompNfse[1];
-                lista[0] = new nfsetipos.tcCompNfse();
                 nfse_digifred.ConsultarLoteRpsRespostaListaNfse origCompNfse = (nfse_digifred.ConsultarLoteRpsRespostaListaNfse)orig.Item;
-                lista[0].Nfse = new nfsetipos.tcNfse();
-                lista[0].Nfse.versao = "2.00";
-                lista[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                // Only the first CompNfse of the reply is converted; the resulting list always has
-                // one entry.
-                nfse_digifred.tcInfNfse origInfNfse = origCompNfse.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse destInfNfse = lista[0].Nfse.InfNfse;
-                ConverteNfse(origInfNfse, destInfNfse);
+                nfsetipos.tcCompNfse[] lista = new nfsetipos.tcCompNfse[origCompNfse.CompNfse.Length];
+                for (int i = 0; i < lista.Length; i++)
+                {
+                    lista[i] = new nfsetipos.tcCompNfse();
+                    lista[i].Nfse = new nfsetipos.tcNfse();
+                    lista[i].Nfse.versao = "2.00";
+                    lista[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    nfse_digifred.tcInfNfse origInfNfse = origCompNfse.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse destInfNfse = lista[i].Nfse.InfNfse;
+                    ConverteNfse(origInfNfse, destInfNfse);
+                }
                 ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = lista;
             }
             return dest;
@@ -731,17 +732,18 @@ namespace plugins
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
 
-                nfsetipos.tcCompNfse[] lista = new nfsetipos.tcCompNfse[1];
-                lista[0] = new nfsetipos.tcCompNfse();
                 nfse_digifred.ConsultarNfseFaixaRespostaListaNfse origCompNfse = (nfse_digifred.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
-                lista[0].Nfse = new nfsetipos.tcNfse();
-                lista[0].Nfse.versao = "2.00";
-                lista[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                // Only the first CompNfse of the reply is converted; the resulting list always has
-                // one entry.
-                nfse_digifred.tcInfNfse origInfNfse = origCompNfse.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse destInfNfse = lista[0].Nfse.InfNfse;
-                ConverteNfse(origInfNfse, destInfNfse);
+                nfsetipos.tcCompNfse[] lista = new nfsetipos.tcCompNfse[origCompNfse.CompNfse.Length];
+                for (int i = 0; i < lista.Length; i++)
+                {
+                    lista[i] = new nfsetipos.tcCompNfse();
+                    lista[i].Nfse = new nfsetipos.tcNfse();
+                    lista[i].Nfse.versao = "2.00";
+                    lista[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    nfse_digifred.tcInfNfse origInfNfse = origCompNfse.CompNfse[i].Nfse.InfNfse;
+                    nfsetipos.tcInfNfse destInfNfse = lista[i].Nfse.InfNfse;
+                    ConverteNfse(origInfNfse, destInfNfse);
+                }
                 ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = lista;
             }
             return dest;

@@ -49,9 +49,9 @@ namespace plugin_digifred.Tests
             return XElement.Parse(resposta);
         }
 
-        static string Numero(XElement resposta)
+        static string[] Numeros(XElement resposta)
         {
-            return resposta.Descendants(NFSE + "InfNfse").Single().Element(NFSE + "Numero").Value;
+            return resposta.Descendants(NFSE + "InfNfse").Select(infNfse => infNfse.Element(NFSE + "Numero").Value).ToArray();
         }
 
         [Fact]
@@ -83,13 +83,13 @@ namespace plugin_digifred.Tests
         }
 
         [Fact]
-        public void ConsultarLoteRps_lista_a_nfse_emitida()
+        public void ConsultarLoteRps_lista_as_nfse_emitidas()
         {
             EnviaLote();
             XElement resposta = ConsultaLote();
             Assert.Equal("4", resposta.Element(NFSE + "Situacao").Value);
-            Assert.Equal("1", Numero(resposta));
-            Assert.Equal("45.00", resposta.Descendants(NFSE + "ValoresNfse").Single().Element(NFSE + "ValorIss").Value);
+            Assert.Equal(new[] { "1", "2" }, Numeros(resposta));
+            Assert.Equal(new[] { "45.00", "12.50" }, resposta.Descendants(NFSE + "ValoresNfse").Select(valores => valores.Element(NFSE + "ValorIss").Value));
         }
 
         [Fact]
@@ -103,12 +103,12 @@ namespace plugin_digifred.Tests
             ConsultaLote();
             plugin.BeltaroConsultarNfseRps(Le<nfsetipos.BeltaroConsultarNfseRpsEnvio>("consultarrps.xml"), url, Certificado, ref resposta);
             XElement nfse = XElement.Parse(resposta);
-            Assert.Equal("2", Numero(nfse));
+            Assert.Equal(new[] { "2" }, Numeros(nfse));
             Assert.Equal("2", nfse.Descendants(NFSE + "IdentificacaoRps").Single().Element(NFSE + "Numero").Value);
         }
 
         [Fact]
-        public void ConsultarNfse_por_faixa_devolve_a_nfse_ou_a_mensagem()
+        public void ConsultarNfse_por_faixa_devolve_as_nfse_ou_a_mensagem()
         {
             string resposta = "";
             plugin.BeltaroConsultarNfse(Le<nfsetipos.BeltaroConsultarNfseEnvio>("consultarfaixa.xml"), url, Certificado, ref resposta);
@@ -117,7 +117,7 @@ namespace plugin_digifred.Tests
             EnviaLote();
             ConsultaLote();
             plugin.BeltaroConsultarNfse(Le<nfsetipos.BeltaroConsultarNfseEnvio>("consultarfaixa.xml"), url, Certificado, ref resposta);
-            Assert.Equal("1", Numero(XElement.Parse(resposta)));
+            Assert.Equal(new[] { "1", "2" }, Numeros(XElement.Parse(resposta)));
         }
 
         [Fact]
