@@ -843,7 +843,7 @@ namespace plugins
                 dest.MensagemRetorno[i] = new nfsetipos.tcMensagemRetorno();
                 dest.MensagemRetorno[i].Codigo = CurNode.ChildNodes[0].InnerText;
                 dest.MensagemRetorno[i].Mensagem = CurNode.ChildNodes[1].InnerText;
-                dest.MensagemRetorno[i].Correcao = CurNode.ChildNodes[2].InnerText;
+                dest.MensagemRetorno[i].Correcao = CurNode.ChildNodes[2]?.InnerText;
                 if (dest.MensagemRetorno[i].Codigo == "E178")
                 {
                     sit = 2;

@@ -171,7 +171,9 @@ namespace plugin_digifred.Tests
         public void E178_da_situacao_2_e_os_erros_do_lote_situacao_3()
         {
             Assert.Equal(2, ConverteLote(new plugins.plugin_digifred(), Mensagens("ConsultarLoteRpsResposta", "E178")).Situacao);
-            Assert.Equal(3, ConverteLote(new plugins.plugin_digifred(), Mensagens("ConsultarLoteRpsResposta", "E3")).Situacao);
+            nfsetipos.ConsultarLoteRpsResposta semCorrecao = ConverteLote(new plugins.plugin_digifred(), Mensagens("ConsultarLoteRpsResposta", "E3").Replace("<Correcao>c</Correcao>", ""));
+            Assert.Equal(3, semCorrecao.Situacao);
+            Assert.Null(((nfsetipos.ListaMensagemRetorno)semCorrecao.Item).MensagemRetorno.Single().Correcao);
 
             nfsetipos.ConsultarLoteRpsResposta erros = ConverteLote(plugin, "<ConsultarLoteRpsResposta" + NS + "><Situacao>3</Situacao><ListaMensagemRetornoLote><MensagemRetorno>" +
                 "<IdentificacaoRps><Numero>2</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><Codigo>E4</Codigo><Mensagem>m</Mensagem></MensagemRetorno></ListaMensagemRetornoLote></ConsultarLoteRpsResposta>");
