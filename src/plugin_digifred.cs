@@ -528,11 +528,9 @@ namespace plugins
                         tcTomadorDest.IdentificacaoTomador.CpfCnpj.Item = tcTomadorOrig.IdentificacaoTomador.CpfCnpj.Item;
                     }
 
-                    // This compares against tcTomadorOrig.Endereco before the null check further
-                    // down, so any tomador that has IdentificacaoTomador must also have Endereco.
-                    // The tomador's InscricaoMunicipal is sent only when its municipality equals
-                    // the prestador's.
-                    if (envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == tcTomadorOrig.Endereco.CodigoMunicipio)
+                    // The tomador's InscricaoMunicipal is sent only when it has an address whose
+                    // municipality equals the prestador's.
+                    if (tcTomadorOrig.Endereco != null && envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == tcTomadorOrig.Endereco.CodigoMunicipio)
                         tcTomadorDest.IdentificacaoTomador.InscricaoMunicipal = tcTomadorOrig.IdentificacaoTomador.InscricaoMunicipal;
                 }
                 tcTomadorDest.RazaoSocial = tcTomadorOrig.RazaoSocial;

@@ -137,11 +137,13 @@ namespace plugin_digifred.Tests
         }
 
         [Fact]
-        public void Tomador_com_inscricao_so_no_municipio_do_prestador_e_telefone_sem_o_zero()
+        public void Tomador_com_inscricao_so_com_endereco_no_municipio_do_prestador_e_telefone_sem_o_zero()
         {
             Assert.Equal("67890", Convertido(0).Tomador.IdentificacaoTomador.InscricaoMunicipal);
             Assert.Null(Convertido(1).Tomador.IdentificacaoTomador.InscricaoMunicipal);
             Assert.Equal("5132221111", Convertido(0).Tomador.Contato.Telefone);
+            Rps(0).Tomador.Endereco = null;
+            Assert.Null(Convertido(0).Tomador.IdentificacaoTomador.InscricaoMunicipal);
         }
 
         [Fact]
