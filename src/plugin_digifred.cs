@@ -127,10 +127,10 @@ namespace plugins
                     resposta = "";
                     foreach (XmlNode n in listaMensagemRetorno) {
                         // Children are read by position as Codigo, Mensagem, Correcao. A
-                        // MensagemRetorno with fewer than three children throws, and the catch
+                        // MensagemRetorno with fewer than two children throws, and the catch
                         // below turns that into an E99 reply.
                         resposta = resposta + "<MensagemRetorno><Codigo>" + n.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + n.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                        if (n.ChildNodes.Item(2).InnerText != null && n.ChildNodes.Item(2).InnerText != "") {
+                        if (n.ChildNodes.Item(2) != null && n.ChildNodes.Item(2).InnerText != "") {
                             resposta = resposta + "<Correcao>" + n.ChildNodes.Item(2).InnerText + "</Correcao>";
                         }
                         resposta = resposta + "</MensagemRetorno>";
@@ -1399,7 +1399,7 @@ namespace plugins
                         ListMensagemRetorno = ListMensagemRetorno + "<MensagemRetorno><Codigo>"
                                               + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" +
                                               node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" +
-                                              node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                                              node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                     }
                     retorno = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>3</Situacao><ListaMensagemRetorno>" + ListMensagemRetorno + "</ListaMensagemRetorno></ConsultarLoteRpsResposta>";
                 }
@@ -1441,7 +1441,7 @@ namespace plugins
                         ListMensagemRetorno = ListMensagemRetorno + "<MensagemRetorno><Codigo>"
                                               + node.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" +
                                               node.ChildNodes.Item(1).InnerText + "</Mensagem><Correcao>" +
-                                              node.ChildNodes.Item(2).InnerText + "</Correcao></MensagemRetorno>";
+                                              node.ChildNodes.Item(2)?.InnerText + "</Correcao></MensagemRetorno>";
                     }
                     retorno = "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>" +
                         ListMensagemRetorno + "</ListaMensagemRetorno></CancelarNfseResposta>";

@@ -250,7 +250,7 @@ namespace servidor_digifred
             if (nota == null)
                 return Erro("CancelarNfseResposta", "E5", "NFS-e " + numero + " não encontrada para este prestador.", "Confira o número da NFS-e e o CNPJ do prestador.");
             if (nota.CompNfse.Element(NFSE + "NfseCancelamento") != null)
-                return Erro("CancelarNfseResposta", "E6", "NFS-e " + numero + " já cancelada.", "Nenhuma: a NFS-e já está cancelada.");
+                return Erro("CancelarNfseResposta", "E6", "NFS-e " + numero + " já cancelada.", null);
             XElement cancelamento = new XElement(NFSE + "NfseCancelamento", new XAttribute("versao", "2.00"),
                 new XElement(NFSE + "Confirmacao", pedido, new XElement(NFSE + "DataHora", DataHora())));
             nota.CompNfse.Add(cancelamento);
@@ -288,7 +288,7 @@ namespace servidor_digifred
             return new XElement(NFSE + resposta, new XElement(NFSE + "ListaMensagemRetorno", new XElement(NFSE + "MensagemRetorno",
                 new XElement(NFSE + "Codigo", codigo),
                 new XElement(NFSE + "Mensagem", mensagem),
-                new XElement(NFSE + "Correcao", correcao))));
+                correcao == null ? null : new XElement(NFSE + "Correcao", correcao))));
         }
 
         /// <summary>

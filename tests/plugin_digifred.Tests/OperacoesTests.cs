@@ -129,9 +129,9 @@ namespace plugin_digifred.Tests
             Assert.Equal("1", confirmacao.Element(NFSE + "Numero").Value);
             Assert.Equal("4314902", confirmacao.Element(NFSE + "CodigoMunicipio").Value);
 
-            XElement recusa = Cancela().Element(NFSE + "ListaMensagemRetorno");
-            Assert.NotNull(recusa);
-            Assert.Equal(3, recusa.Element(NFSE + "MensagemRetorno").Elements().Count());
+            XElement recusa = Cancela().Element(NFSE + "ListaMensagemRetorno").Element(NFSE + "MensagemRetorno");
+            Assert.Equal("E6", recusa.Element(NFSE + "Codigo").Value);
+            Assert.Equal("", recusa.Element(NFSE + "Correcao").Value);
         }
     }
 }

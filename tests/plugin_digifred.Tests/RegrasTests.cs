@@ -54,7 +54,7 @@ namespace plugin_digifred.Tests
             Assert.Equal("4", nfse.Element(NFSE + "Situacao").Value);
             Assert.Equal(new[] { "7" }, nfse.Descendants(NFSE + "InfNfse").Select(i => i.Element(NFSE + "Numero").Value));
 
-            XElement erro = XElement.Parse(plugin.ConverteConsultarLoteRpsRespostaOrig(Mensagens("ConsultarLoteRpsResposta", "E3"), envio));
+            XElement erro = XElement.Parse(plugin.ConverteConsultarLoteRpsRespostaOrig(Mensagens("ConsultarLoteRpsResposta", "E3").Replace("<Correcao>c</Correcao>", ""), envio));
             Assert.Equal("3", erro.Element(NFSE + "Situacao").Value);
             Assert.Equal("E3", erro.Descendants(NFSE + "Codigo").Single().Value);
 
@@ -193,8 +193,9 @@ namespace plugin_digifred.Tests
                 return resposta;
             };
             XElement lista = XElement.Parse(envia("<EnviarLoteRpsResposta" + NS + "><ListaMensagemRetorno><MensagemRetorno><Codigo>E1</Codigo><Mensagem>m1</Mensagem><Correcao></Correcao>" +
-                "</MensagemRetorno><MensagemRetorno><Codigo>E2</Codigo><Mensagem>m2</Mensagem><Correcao>c2</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>"));
-            Assert.Equal(new[] { "E1m1", "E2m2c2" }, lista.Descendants(NFSE + "MensagemRetorno").Select(m => m.Value));
+                "</MensagemRetorno><MensagemRetorno><Codigo>E2</Codigo><Mensagem>m2</Mensagem><Correcao>c2</Correcao></MensagemRetorno><MensagemRetorno><Codigo>E3</Codigo><Mensagem>m3</Mensagem></MensagemRetorno>" +
+                "</ListaMensagemRetorno></EnviarLoteRpsResposta>"));
+            Assert.Equal(new[] { "E1m1", "E2m2c2", "E3m3" }, lista.Descendants(NFSE + "MensagemRetorno").Select(m => m.Value));
 
             XElement par = XElement.Parse(envia("<Erro><Codigo>E9</Codigo><Mensagem>m</Mensagem></Erro>"));
             Assert.Equal("E9m", par.Element(NFSE + "ListaMensagemRetorno").Value);
