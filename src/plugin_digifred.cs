@@ -19,9 +19,8 @@ namespace plugins
 
         /// <summary>
         /// Shared state across calls on this instance. ConverteListaMensagemRetorno sets it to 2
-        /// when a reply carries code E178, and ConverteConsultarLoteRpsResposta reads it. Nothing
-        /// shown ever sets it back to 3, so once it is 2 it stays 2 for later queries on the same
-        /// instance.
+        /// when a reply carries code E178, and ConverteConsultarLoteRpsResposta sets it back to 3
+        /// before converting each reply's messages, then reads it.
         /// </summary>
         public sbyte sit = 3;
 
@@ -628,10 +627,11 @@ namespace plugins
                  orig.Item.GetType() == typeof(nfse_digifred.tcMensagemRetorno[]))
             {
                 dest.Item = new nfsetipos.ListaMensagemRetorno();
-                // Situacao becomes 2 only if sit was already 2 or was set to 2 by the conversion
-                // just above; otherwise it becomes 3. ConverteListaMensagemRetorno must run before
-                // the check so that an E178 in this reply counts.
+                // Situacao becomes 2 only if sit was set to 2 by the conversion just below;
+                // otherwise it becomes 3. ConverteListaMensagemRetorno must run before the check
+                // so that an E178 in this reply counts.
                 sbyte sit2 = (sbyte)(3);
+                sit = 3;
                 ConverteListaMensagemRetorno(resp, (nfsetipos.ListaMensagemRetorno)dest.Item);
                 if (sit == 2)
                     dest.Situacao = sit;

@@ -40,7 +40,7 @@ namespace plugin_digifred.Tests
                 "</Codigo><Mensagem>m</Mensagem><Correcao>c</Correcao></MensagemRetorno></ListaMensagemRetorno></" + resposta + ">";
         }
 
-        static nfsetipos.ConsultarLoteRpsResposta ConverteLote(plugins.plugin_digifred plugin, string resposta)
+        nfsetipos.ConsultarLoteRpsResposta ConverteLote(string resposta)
         {
             return plugin.ConverteConsultarLoteRpsResposta(LeTexto<nfse_digifred.ConsultarLoteRpsResposta>(resposta), resposta);
         }
@@ -150,7 +150,7 @@ namespace plugin_digifred.Tests
         public void Numero_da_nfse_encurtado_salvo_com_numeroNotaPrefeitura_s()
         {
             string resposta = "<ConsultarLoteRpsResposta" + NS + "><Situacao>4</Situacao><ListaNfse>" + CompNfse("11222333000181", "202600000123") + "</ListaNfse></ConsultarLoteRpsResposta>";
-            Func<string> numero = () => ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)ConverteLote(plugin, resposta).Item).CompNfse.Single().Nfse.InfNfse.Numero;
+            Func<string> numero = () => ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)ConverteLote(resposta).Item).CompNfse.Single().Nfse.InfNfse.Numero;
             Assert.Equal("123", numero());
             Assert.Equal("57", plugins.plugin_digifred.retornaNumeroNfse("00057"));
 
@@ -170,14 +170,14 @@ namespace plugin_digifred.Tests
         }
 
         [Fact]
-        public void E178_da_situacao_2_e_os_erros_do_lote_situacao_3()
+        public void E178_da_situacao_2_so_a_sua_resposta_e_os_erros_do_lote_situacao_3()
         {
-            Assert.Equal(2, ConverteLote(new plugins.plugin_digifred(), Mensagens("ConsultarLoteRpsResposta", "E178")).Situacao);
-            nfsetipos.ConsultarLoteRpsResposta semCorrecao = ConverteLote(new plugins.plugin_digifred(), Mensagens("ConsultarLoteRpsResposta", "E3").Replace("<Correcao>c</Correcao>", ""));
+            Assert.Equal(2, ConverteLote(Mensagens("ConsultarLoteRpsResposta", "E178")).Situacao);
+            nfsetipos.ConsultarLoteRpsResposta semCorrecao = ConverteLote(Mensagens("ConsultarLoteRpsResposta", "E3").Replace("<Correcao>c</Correcao>", ""));
             Assert.Equal(3, semCorrecao.Situacao);
             Assert.Null(((nfsetipos.ListaMensagemRetorno)semCorrecao.Item).MensagemRetorno.Single().Correcao);
 
-            nfsetipos.ConsultarLoteRpsResposta erros = ConverteLote(plugin, "<ConsultarLoteRpsResposta" + NS + "><Situacao>3</Situacao><ListaMensagemRetornoLote><MensagemRetorno>" +
+            nfsetipos.ConsultarLoteRpsResposta erros = ConverteLote("<ConsultarLoteRpsResposta" + NS + "><Situacao>3</Situacao><ListaMensagemRetornoLote><MensagemRetorno>" +
                 "<IdentificacaoRps><Numero>2</Numero><Serie>A</Serie><Tipo>1</Tipo></IdentificacaoRps><Codigo>E4</Codigo><Mensagem>m</Mensagem></MensagemRetorno></ListaMensagemRetornoLote></ConsultarLoteRpsResposta>");
             Assert.Equal(3, erros.Situacao);
             Assert.Equal("E4", ((nfsetipos.ListaMensagemRetorno)erros.Item).MensagemRetorno.Single().Codigo);
