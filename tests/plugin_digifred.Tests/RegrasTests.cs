@@ -203,7 +203,8 @@ namespace plugin_digifred.Tests
             XElement sucesso = XElement.Parse(envia("<EnviarLoteRpsResposta" + NS + "><NumeroLote>1</NumeroLote><DataRecebimento>2026-12-14T10:00:00</DataRecebimento><Protocolo>P1</Protocolo></EnviarLoteRpsResposta>"));
             Assert.Equal("P1", sucesso.Element(NFSE + "Protocolo").Value);
 
-            Assert.Contains("<Codigo>E99</Codigo>", envia("<EnviarLoteRpsResposta" + NS + "><NumeroLote>1</NumeroLote></EnviarLoteRpsResposta>"));
+            XElement ilegivel = XElement.Parse(envia("<EnviarLoteRpsResposta" + NS + "><NumeroLote>1</NumeroLote></EnviarLoteRpsResposta>"));
+            Assert.Equal("E99", ilegivel.Descendants(NFSE + "Codigo").Single().Value);
         }
 
         [Fact]
