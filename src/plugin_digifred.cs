@@ -155,7 +155,7 @@ namespace plugins
             }
             catch (Exception exx) {
                 nfsecomum.Log.WriteLine("ERRO converteEnviarLoteRpsRespostaOrig(): " + exx.ToString());
-                // The exception text is escaped, since stack traces may hold < and >.
+                // The exception text is escaped, since stack traces may hold &, < and >.
                 resposta = "<EnviarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>" + System.Security.SecurityElement.Escape(exx.ToString()) + "</Mensagem><Correcao>Verficiar Log do integrador para identificar erro.</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
             }
         }
