@@ -88,7 +88,7 @@ namespace plugins
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             // The client certificate is attached only for https URLs.
-            if ((url.StartsWith("https")))
+            if (url.StartsWith("https"))
             {
                 servico.ClientCertificates.Add(certificado);
             }
@@ -189,12 +189,11 @@ namespace plugins
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-            if ((url.StartsWith("https")))
+            if (url.StartsWith("https"))
             {
                 servico.ClientCertificates.Add(certificado);
             }
             string retorno = servico.ConsultarLoteRps(CABECALHO, xmlIn);
-            XmlDocument xOut = new XmlDocument();
             // The reply is unescaped before deserializing so the nested XML maps onto the response
             // type.
             retorno = retorno.Replace("&lt;", "<").Replace("&gt;", ">");
@@ -202,7 +201,7 @@ namespace plugins
 
             streamRsp = new MemoryStream(512000);
             arrByte = System.Text.Encoding.UTF8.GetBytes(retorno);
-            streamRsp.Write(arrByte, 0, (int)arrByte.Length);
+            streamRsp.Write(arrByte, 0, arrByte.Length);
             streamRsp.Seek(0, SeekOrigin.Begin);
             XmlSerializer deserializer = new XmlSerializer(typeof(nfse_digifred.ConsultarLoteRpsResposta));
             nfse_digifred.ConsultarLoteRpsResposta respOrig = (nfse_digifred.ConsultarLoteRpsResposta)deserializer.Deserialize(XmlReader.Create(streamRsp));
@@ -242,7 +241,7 @@ namespace plugins
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-            if ((url.StartsWith("https")))
+            if (url.StartsWith("https"))
             {
                 servico.ClientCertificates.Add(certificado);
             }
@@ -252,7 +251,7 @@ namespace plugins
 
             streamRsp = new MemoryStream(512000);
             arrByte = System.Text.Encoding.UTF8.GetBytes(retorno);
-            streamRsp.Write(arrByte, 0, (int)arrByte.Length);
+            streamRsp.Write(arrByte, 0, arrByte.Length);
             streamRsp.Seek(0, SeekOrigin.Begin);
             XmlSerializer deserializer = new XmlSerializer(typeof(nfse_digifred.ConsultarNfseRpsResposta));
             nfse_digifred.ConsultarNfseRpsResposta respOrig = (nfse_digifred.ConsultarNfseRpsResposta)deserializer.Deserialize(XmlReader.Create(streamRsp));
@@ -292,7 +291,7 @@ namespace plugins
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-            if ((url.StartsWith("https")))
+            if (url.StartsWith("https"))
             {
                 servico.ClientCertificates.Add(certificado);
             }
@@ -302,7 +301,7 @@ namespace plugins
 
             streamRsp = new MemoryStream(512000);
             arrByte = System.Text.Encoding.UTF8.GetBytes(retorno);
-            streamRsp.Write(arrByte, 0, (int)arrByte.Length);
+            streamRsp.Write(arrByte, 0, arrByte.Length);
             streamRsp.Seek(0, SeekOrigin.Begin);
             XmlSerializer deserializer = new XmlSerializer(typeof(nfse_digifred.ConsultarNfseFaixaResposta));
             nfse_digifred.ConsultarNfseFaixaResposta respOrig = (nfse_digifred.ConsultarNfseFaixaResposta)deserializer.Deserialize(XmlReader.Create(streamRsp));
@@ -355,7 +354,7 @@ namespace plugins
             proxy_digifred.NfseWSService servico = new proxy_digifred.NfseWSService();
             servico.Url = url;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-            if ((url.StartsWith("https")))
+            if (url.StartsWith("https"))
             {
                 servico.ClientCertificates.Add(certificado);
             }
@@ -630,13 +629,12 @@ namespace plugins
                 // Situacao becomes 2 only if sit was set to 2 by the conversion just below;
                 // otherwise it becomes 3. ConverteListaMensagemRetorno must run before the check
                 // so that an E178 in this reply counts.
-                sbyte sit2 = (sbyte)(3);
                 sit = 3;
                 ConverteListaMensagemRetorno(resp, (nfsetipos.ListaMensagemRetorno)dest.Item);
                 if (sit == 2)
                     dest.Situacao = sit;
                 else
-                    dest.Situacao = sit2;
+                    dest.Situacao = 3;
             }
 
             // This is a separate if, not an else-if. A lote message array still forces Situacao to
@@ -1506,7 +1504,7 @@ namespace plugins
                     }
                 }
             }
-            return (numeroNotaPrefeitura.Equals("s")) ? true : false;
+            return numeroNotaPrefeitura.Equals("s");
         }
 
         /// <summary>
