@@ -856,16 +856,16 @@ namespace plugins
             xDoc.XmlResolver = null;
             xDoc.LoadXml(resp);
             dest.ItemsElementName = new nfsetipos.ItemsChoiceType3[3];
-            XmlNodeList NodeMensagemRetorno = xDoc.GetElementsByTagName("DataRecebimento", "*");
+            XmlNodeList nodeList = xDoc.GetElementsByTagName("DataRecebimento", "*");
             dest.ItemsElementName[0] = nfsetipos.ItemsChoiceType3.DataRecebimento;
             // DataRecebimento is the local current time, not the value in the reply.
             dest.Items[0] = System.DateTime.Now;
-            NodeMensagemRetorno = xDoc.GetElementsByTagName("NumeroLote", "*");
+            nodeList = xDoc.GetElementsByTagName("NumeroLote", "*");
             dest.ItemsElementName[1] = nfsetipos.ItemsChoiceType3.NumeroLote;
-            dest.Items[1] = NodeMensagemRetorno[0].InnerText;
-            NodeMensagemRetorno = xDoc.GetElementsByTagName("Protocolo", "*");
+            dest.Items[1] = nodeList[0].InnerText;
+            nodeList = xDoc.GetElementsByTagName("Protocolo", "*");
             dest.ItemsElementName[2] = nfsetipos.ItemsChoiceType3.Protocolo;
-            dest.Items[2] = NodeMensagemRetorno[0].InnerText;
+            dest.Items[2] = nodeList[0].InnerText;
         }
 
         /// <summary>
@@ -1369,7 +1369,7 @@ namespace plugins
             return dest;
         }
 
-        public string ConverteConsultarLoteRpsRespostaOrig(string respostaAgili, nfsetipos.BeltaroConsultarLoteRpsEnvio envio)
+        public string ConverteConsultarLoteRpsRespostaOrig(string respostaPref, nfsetipos.BeltaroConsultarLoteRpsEnvio envio)
         {
             string retorno = "";
             try
@@ -1377,7 +1377,7 @@ namespace plugins
                 System.Xml.XmlDocument xDoc = new System.Xml.XmlDocument();
                 xDoc.XmlResolver = null;
                 System.Xml.XmlNodeList numeroNodeList = null;
-                xDoc.LoadXml(respostaAgili);
+                xDoc.LoadXml(respostaPref);
                 numeroNodeList = xDoc.GetElementsByTagName("Numero", "*");
 
                 // Any Numero element anywhere in the reply is taken as success and reported with
@@ -1385,7 +1385,7 @@ namespace plugins
                 if (numeroNodeList != null && numeroNodeList.Count > 0)
                 {
                     retorno = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" +
-                        Funcoes.FunGenericas.MontaCompNfse(respostaAgili, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse></ConsultarLoteRpsResposta>";
+                        Funcoes.FunGenericas.MontaCompNfse(respostaPref, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item) + "</ListaNfse></ConsultarLoteRpsResposta>";
                 }
                 else
                 {
@@ -1462,7 +1462,7 @@ namespace plugins
             System.Xml.XmlNodeList cnpjNodeList = xDoc.GetElementsByTagName("Cnpj", "*");
             System.Xml.XmlNodeList numeroNodeList = xDoc.GetElementsByTagName("Numero", "*");
             System.Xml.XmlNodeList inscMunicipalNodeList = xDoc.GetElementsByTagName("InscricaoMunicipal", "*");
-            System.Xml.XmlNodeList codigoCanceldoNodeList = xDoc.GetElementsByTagName("CodigoCancelamento", "*");
+            System.Xml.XmlNodeList codigoCancelamentoNodeList = xDoc.GetElementsByTagName("CodigoCancelamento", "*");
 
             // DataHora is today's local date at midnight, not a value from the reply.
             string dataCancelamento = System.DateTime.Now.ToString("yyyy-MM-dd") + "T00:00:00";
@@ -1473,7 +1473,7 @@ namespace plugins
                     "</Cnpj></CpfCnpj><InscricaoMunicipal>" + inscMunicipalNodeList[0].InnerText + "</InscricaoMunicipal>" +
                     "<CodigoMunicipio>" + envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio.ToString() +
                     "</CodigoMunicipio>" +
-                    "</IdentificacaoNfse><CodigoCancelamento>" + (codigoCanceldoNodeList.Count > 0 ? codigoCanceldoNodeList[0].InnerText : "2") +
+                    "</IdentificacaoNfse><CodigoCancelamento>" + (codigoCancelamentoNodeList.Count > 0 ? codigoCancelamentoNodeList[0].InnerText : "2") +
                         "</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + dataCancelamento +
                 "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento>";
             return retorno;
